@@ -106,7 +106,7 @@ namespace XStream {
 
      if (amount_read <= 0) break;
 
-     read = data;
+     read = data[..amount_read];
      break;
     case "CLSE":
      if (media_filestream != null) media_filestream.Close();
