@@ -50,6 +50,7 @@ namespace XStream {
     }
    }
 
+   if (media_filestream != null) media_filestream.Close();
    client_socket.Close();
 
    Trace.WriteLineIf(trace_switch.TraceInfo, String.Format("Client connection closed."));
@@ -70,7 +71,8 @@ namespace XStream {
      try {
       if (media_filestream != null) media_filestream.Close();
 
-      string filename = parameters[1].Substring(1, parameters[1].Length-1);
+      string filename = Path.GetFullPath(parameters[1].Substring(1, parameters[1].Length-1));
+      if (!filename.StartsWith(media_catalogue.Folder, StringComparison.Ordinal)) throw new UnauthorizedAccessException(filename);
       media_filestream = File.OpenRead(filename);
       
       response = "0 OK";

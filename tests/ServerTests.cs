@@ -75,6 +75,7 @@ namespace XStream.Tests {
   public void OpenReadAndCloseStreamTheFile() {
    using Socket socket = Connect();
    Assert.Equal("-1 UNABLE TO OPEN", Ask(socket, "OPEN, " + media_file + ".missing\n"));
+   Assert.Equal("-1 UNABLE TO OPEN", Ask(socket, "OPEN, " + typeof(ServerTests).Assembly.Location + "\n"));
    Assert.Equal("0 OK", Ask(socket, "OPEN, " + media_file + "\n"));
    Assert.Equal("20 OK", Ask(socket, "READ,20\n"));
    byte[] data = Read(socket, 20);
