@@ -96,7 +96,7 @@ namespace XStream {
       break;
      }
 
-     byte[] data = new byte[checked((uint)amount)];
+     byte[] data = new byte[amount];
      int amount_read = 0;
 
      try {
