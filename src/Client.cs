@@ -16,7 +16,7 @@ namespace XStream {
   private Catalogue media_catalogue;
   private FileStream media_filestream = null;
 
-  private char[] white_space = new char[] { ',', '\n' };
+  private char[] separators = new char[] { ',', '\n' };
 
   public Client(Socket aClientSocket, Catalogue aCatalogue) {
    media_catalogue = aCatalogue;
@@ -60,7 +60,7 @@ namespace XStream {
    Trace.WriteLineIf(trace_switch.TraceVerbose, String.Format("{0}", aClientRequest));
 
    string command = aClientRequest.Substring(0, 4);
-   string[] parameters = aClientRequest.Split(white_space);
+   string[] parameters = aClientRequest.Split(separators);
 
    string response = "-1 BAD REQUEST";
    byte[] read = null;
