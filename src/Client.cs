@@ -126,8 +126,8 @@ namespace XStream {
    
    if (response != null) {
     response = response.PadRight(32, ' ');
-    byte[] length_bytes = Encoding.ASCII.GetBytes(response);
-    client_socket.Send(length_bytes, 0, length_bytes.Length, SocketFlags.None);
+    byte[] response_bytes = Encoding.ASCII.GetBytes(response);
+    client_socket.Send(response_bytes, 0, response_bytes.Length, SocketFlags.None);
    }
 
    if (read != null) client_socket.Send(read, 0, read.Length, SocketFlags.None);
